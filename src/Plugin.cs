@@ -1,10 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 using VikingWards.Configuration;
 using VikingWards.UI;

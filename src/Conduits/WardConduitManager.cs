@@ -8,7 +8,7 @@ using VikingWards.Configuration;
 
 namespace VikingWards.Conduits
 {
-    public static class WardConduitManager
+    public static partial class WardConduitManager
     {
         public const string ZDO_GodKey = "VL_Ward_God";
         public const string ZDO_UnlocksKey = "VL_Ward_Unlocks";
@@ -205,62 +205,6 @@ namespace VikingWards.Conduits
                 if (ward == null) continue;
                 ApplyVisualAndRadius(ward);
             }
-        }
-
-        public static void SyncPieceResources(PrivateArea ward)
-        {
-            if (ward == null) return;
-            var piece = GetPiece(ward);
-            if (piece == null) return;
-
-            var list = new List<Piece.Requirement>();
-            if (piece.m_resources != null)
-            {
-                foreach (var req in piece.m_resources)
-                {
-                    if (req?.m_resItem != null) list.Add(req);
-                }
-            }
-
-            var unlocks = GetUnlockedRites(ward);
-            var odb = ObjectDB.instance;
-            if (odb == null) return;
-
-            Dictionary<string, int> extraItems = new Dictionary<string, int>();
-            foreach (var riteId in unlocks)
-            {
-                var rite = WardRiteRegistry.GetById(riteId);
-                // Unlocked ids that are not in the registry are skipped, so their offerings are
-                // never returned.
-                if (rite == null) continue;
-
-                foreach (var cost in rite.Costs)
-                {
-                    extraItems.TryGetValue(cost.ItemPrefab, out int cur);
-                    // Amounts are summed per prefab across rites. For example, two unlocked rites
-                    // each costing 5 of the same prefab give one requirement of 10.
-                    extraItems[cost.ItemPrefab] = cur + cost.Amount;
-                }
-            }
-
-            // Offerings are added after the existing non-null requirements and use m_recover, so
-            // unlocked offerings come back on dismantling together with the normal build cost.
-            var currentResources = new List<Piece.Requirement>(list);
-            foreach (var kvp in extraItems)
-            {
-                var prefab = odb.GetItemPrefab(kvp.Key);
-                if (prefab != null && prefab.TryGetComponent(out ItemDrop drop))
-                {
-                    currentResources.Add(new Piece.Requirement
-                    {
-                        m_resItem = drop,
-                        m_amount = kvp.Value,
-                        m_recover = true
-                    });
-                }
-            }
-
-            piece.m_resources = currentResources.ToArray();
         }
 
         public static void ApplyVisualAndRadius(PrivateArea ward)

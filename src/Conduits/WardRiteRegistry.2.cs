@@ -17,47 +17,6 @@ public enum DeityType
 }
 
 /// <summary>
-/// ItemPrefab is an ObjectDB prefab name. It is resolved when used, and unknown names make an
-/// unlock fail.
-/// </summary>
-public sealed class OfferingCost
-{
-    public string ItemPrefab { get; }
-    public int Amount { get; }
-
-    public OfferingCost(string itemPrefab, int amount)
-    {
-        ItemPrefab = itemPrefab;
-        Amount = amount;
-    }
-}
-
-public sealed class WardRiteDefinition
-{
-    public string Id { get; }
-    public DeityType Deity { get; }
-    public int Tier { get; }
-    public string Name { get; }
-    public string RuneGlyph { get; }
-    public string Description { get; }
-    public IReadOnlyList<OfferingCost> Costs { get; }
-
-    /// <summary>
-    /// Costs keeps the params array that was passed in.
-    /// </summary>
-    public WardRiteDefinition(string id, DeityType deity, int tier, string name, string runeGlyph, string description, params OfferingCost[] costs)
-    {
-        Id = id;
-        Deity = deity;
-        Tier = tier;
-        Name = name;
-        RuneGlyph = runeGlyph;
-        Description = description;
-        Costs = costs;
-    }
-}
-
-/// <summary>
 /// All rites are registered once, in the static constructor. Both lookups are filled from it and
 /// are only read afterwards.
 /// </summary>

@@ -4,7 +4,6 @@ using BepInEx;
 using VikingWards.Conduits;
 using VikingWards.Effects;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace VikingWards.Configuration
 {

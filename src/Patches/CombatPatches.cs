@@ -26,7 +26,7 @@ public static class WearNTearWardPatch
             // Only player attackers are checked; creature damage to pieces is left as is.
             if (hit.GetAttacker() is Player attacker)
             {
-                PrivateArea[] allAreas = WardConduitManager.GetAllAreas();
+                var allAreas = WardConduitManager.GetAllAreas();
                 foreach (PrivateArea area in allAreas)
                 {
                     if (area == null || !WardConduitManager.IsAreaEnabled(area) || WardConduitManager.GetActiveGod(area) != DeityType.Odin)
@@ -179,7 +179,7 @@ public static class CharacterWardPatch
                 // An attacker hitting themselves is excluded.
                 if (hit.GetAttacker() is Player attacker && attacker != playerTarget)
                 {
-                    PrivateArea[] allAreas = WardConduitManager.GetAllAreas();
+                    var allAreas = WardConduitManager.GetAllAreas();
                     foreach (PrivateArea area in allAreas)
                     {
                         if (area == null || !WardConduitManager.IsAreaEnabled(area) || WardConduitManager.GetActiveGod(area) != DeityType.Odin)

@@ -55,7 +55,7 @@ public static class PlayerPlacementPatch
         bool isOverlapping = false;
 
         // Iterate all active wards in the world, show marker, check overlap
-        PrivateArea[] allAreas = WardConduitManager.GetAllAreas();
+        var allAreas = WardConduitManager.GetAllAreas();
         foreach (PrivateArea area in allAreas)
         {
             if (area == null || !WardConduitManager.IsAreaEnabled(area))
@@ -123,7 +123,7 @@ public static class PlayerPlacementPatch
         Vector3 ghostPos = ghost.transform.position;
         float ghostRadius = ModConfig.GetWardRadius(0);
 
-        PrivateArea[] allAreas = WardConduitManager.GetAllAreas();
+        var allAreas = WardConduitManager.GetAllAreas();
         foreach (PrivateArea area in allAreas)
         {
             if (area == null || !WardConduitManager.IsAreaEnabled(area))

@@ -20,7 +20,7 @@ public static class PrivateAreaAccessPatch
             {
                 if (Player.m_localPlayer != null)
                 {
-                    PrivateArea[] allAreas = WardConduitManager.GetAllAreas();
+                    var allAreas = WardConduitManager.GetAllAreas();
                     foreach (PrivateArea area in allAreas)
                     {
                         if (area == null || !WardConduitManager.IsAreaEnabled(area) || WardConduitManager.GetActiveGod(area) != DeityType.Odin)
