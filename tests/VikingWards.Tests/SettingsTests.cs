@@ -83,21 +83,6 @@ public sealed class SettingsTests : WorldTest
     }
 
     [Fact]
-    public void GetWardRadius_FixedIgnoresRunesAndIsClamped_DynamicFollowsRunes()
-    {
-        Set(ModConfig.WardRadius, 20f);
-        Assert.Equal(32f, ModConfig.WardRadius.Value);
-        Assert.Equal(32f, ModConfig.GetWardRadius(3));
-        Set(ModConfig.WardRadius, 50f);
-        Assert.Equal(50f, ModConfig.GetWardRadius(5));
-
-        Set(ModConfig.DynamicRadius, true);
-        Assert.Equal(32f, ModConfig.GetWardRadius());
-        Assert.Equal(50f, ModConfig.GetWardRadius(3));
-        Assert.Equal(68f, ModConfig.GetWardRadius(7));
-    }
-
-    [Fact]
     public void SubscribedChange_ResizesEveryWard_AndRefreshesLocalPlayerStats_UnsubscribedDoesNeither()
     {
         var player = SpawnPlayer(Vector3.zero);

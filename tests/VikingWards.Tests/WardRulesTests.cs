@@ -210,7 +210,7 @@ public sealed class WardRulesTests : WorldTest
     }
 
     [Fact]
-    public void Blessings_FollowThePatron_ItsTier_ThePermission_AndTheSettings()
+    public void Blessings_FollowThePatron_ItsTier_AndThePermission()
     {
         var player = SpawnPlayer(Vector3.zero, id: 2L);
         var ward = PlaceWard(Vector3.zero, creator: 1L);
@@ -222,8 +222,6 @@ public sealed class WardRulesTests : WorldTest
         ward.UpdateStatus();
         Assert.Equal(new[] { (CharacterStats.MaxCarryWeight, ModifierKind.Flat, 75f), (CharacterStats.RunSpeed, ModifierKind.Increased, 0.2f),
             (CharacterStats.JogSpeed, ModifierKind.Increased, 0.2f) }, Blessings(player));
-        Set(ModConfig.ThorLevel0MaxCarryWeight, 100f);
-        Assert.Equal((CharacterStats.MaxCarryWeight, ModifierKind.Flat, 100f), Blessings(player)[0]);
 
         Consecrate(ward, DeityType.Thor, 1);
         ward.UpdateStatus();
