@@ -97,8 +97,8 @@ public abstract class WorldTest : IDisposable
         return player;
     }
 
-    /// <summary>Builds a ward as its prefab has it (marker, glowing model), fields filled before it wakes, then activates it.</summary>
-    protected PrivateArea PlaceWard(Vector3 position, long creator = 1L, bool enabled = true)
+    /// <summary>Builds a ward as its prefab has it (marker, glowing model, and what <paramref name="prefab"/> adds), fields filled before it wakes, then activates it.</summary>
+    protected PrivateArea PlaceWard(Vector3 position, long creator = 1L, bool enabled = true, Action<GameObject> prefab = null)
     {
         var go = Create("guard_stone");
         go.SetActive(false);
@@ -113,6 +113,7 @@ public abstract class WorldTest : IDisposable
         model.transform.SetParent(go.transform, false);
         ward.m_model = model.GetComponent<MeshRenderer>();
         ward.m_model.materials = new[] { new Material("Guardstone_Glow"), new Material("Guardstone_Stone") };
+        prefab?.Invoke(go);
         go.SetActive(true);
         if (enabled) WardConduitManager.GetNetView(ward).GetZDO().Set(ZDOVars.s_enabled, true);
         return ward;

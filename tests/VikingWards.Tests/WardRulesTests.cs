@@ -17,25 +17,13 @@ public sealed class WardRulesTests : WorldTest
     {
     }
 
-    /// <summary>A ward whose prefab also holds a light and two particle systems, filled before it wakes.</summary>
-    private PrivateArea WardWithEffects(Vector3 position)
+    /// <summary>A ward whose prefab also holds a light and two particle systems.</summary>
+    private PrivateArea WardWithEffects(Vector3 position) => PlaceWard(position, prefab: go =>
     {
-        var go = Create("guard_stone");
-        go.SetActive(false);
-        go.transform.position = position;
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Piece>().SetCreator(1L);
-        var ward = go.AddComponent<PrivateArea>();
-        ward.m_areaMarker = Child(go, "AreaMarker", typeof(CircleProjector), typeof(LineRenderer)).GetComponent<CircleProjector>();
-        ward.m_model = Child(go, "model", typeof(MeshRenderer)).GetComponent<MeshRenderer>();
-        ward.m_model.materials = new[] { new Material("Guardstone_Glow"), new Material("Guardstone_Stone") };
         Child(go, "Point light", typeof(Light));
         Child(go, "vfx_GlowPulse", typeof(ParticleSystem));
         Child(go, "sparks", typeof(ParticleSystem));
-        go.SetActive(true);
-        WardConduitManager.GetNetView(ward).GetZDO().Set(ZDOVars.s_enabled, true);
-        return ward;
-    }
+    });
 
     private static GameObject Child(GameObject parent, string name, params System.Type[] components)
     {
