@@ -215,17 +215,11 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>An entry bound under that section and key, or one read from a value stored there.</summary>
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            entry = null;
-            if (_entries.TryGetValue(configDefinition, out var bound)) entry = bound as ConfigEntry<T>;
-            else if (_stored.TryGetValue(configDefinition, out var text) && ConfigEntry<T>.TryParse(text, out var value))
-            {
-                entry = new ConfigEntry<T>(null, configDefinition, value, null);
-            }
-            return entry != null;
-        }
+        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null) =>
+            Bind(configDefinition.Section, configDefinition.Key, defaultValue, configDescription);
+
+        /// <summary>Drops the entry and its stored value, so the next save leaves it out of the file.</summary>
+        public bool Remove(ConfigDefinition key) => _stored.Remove(key) | _entries.Remove(key);
 
         /// <summary>Writes every bound entry and every stored value that nothing bound, sections in name order.</summary>
         public void Save()

@@ -457,15 +457,15 @@ namespace VikingWards.Configuration
                 // The null-forgiving operator holds because the IsNullOrEmpty check above rules
                 // out null here.
                 var legacyDefinition = new ConfigDefinition(legacySection!, actualLegacyKey);
-                // The legacy entry must have the same type T. No conversion is attempted, so a
-                // type change between old and new keys carries nothing over.
-                if (config.TryGetEntry<T>(legacyDefinition, out ConfigEntry<T>? legacyEntry))
-                {
-                    // The value is copied unchanged, even where the key was renamed to a different
-                    // setting. FreyLevel0FoodDrainReductionPercent takes whatever
-                    // FreyLevel0FoodEffectivenessPercent held, then is clamped to 0–90.
-                    initialValue = legacyEntry.Value;
-                }
+                // The legacy entry is read as type T. A stored value that does not parse as T
+                // carries nothing over. Only bound entries can be looked up, so the legacy key is
+                // bound to read what the file holds there, then removed again.
+                ConfigEntry<T> legacyEntry = config.Bind(legacyDefinition, defaultValue);
+                // The value is copied unchanged, even where the key was renamed to a different
+                // setting. FreyLevel0FoodDrainReductionPercent takes whatever
+                // FreyLevel0FoodEffectivenessPercent held, then is clamped to 0–90.
+                initialValue = legacyEntry.Value;
+                config.Remove(legacyDefinition);
             }
 
             // The migrated value goes in as the default, so it is written only when the key is

@@ -68,10 +68,12 @@ public sealed class SettingsTests : WorldTest
             Assert.Equal(40f, ModConfig.OdinTier1StaminaRegenPercent.Value);
             Assert.Equal(30f, ModConfig.OdinTier1EitrRegenPercent.Value);
             Assert.Equal(90f, ModConfig.FreyLevel0FoodDrainReductionPercent.Value);
+            var config = File.ReadAllLines(Fixture.ConfigFile);
+            Assert.DoesNotContain("[General]", config);
+            Assert.DoesNotContain("OdinLevel0StaminaRegenPercent = 40", config);
 
-            Reload(text => text
-                .Replace("WardRadius = 80", "WardRadius = 40")
-                .Replace("OdinLevel0StaminaRegenPercent = 40", "OdinLevel0StaminaRegenPercent = 5"));
+            Reload(text => text + string.Join("\n",
+                "[General]", "WardRadius = 40", "[02 - Odin Ward]", "OdinLevel0StaminaRegenPercent = 5"));
 
             Assert.Equal(68f, ModConfig.WardRadius.Value);
             Assert.Equal(40f, ModConfig.OdinTier1StaminaRegenPercent.Value);
