@@ -10,7 +10,7 @@ public class Character : MonoBehaviour
 {
     public float m_health = 100f;
     public float m_bodyArmor;
-    public float m_speed = 2f;
+    public float m_speed = 4f;
     public float m_walkSpeed = 2f;
     public bool m_tamed;
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 using VikingWards.Configuration;
@@ -237,6 +238,9 @@ public static class CharacterWardPatch
 [HarmonyPatch(typeof(MonsterAI))]
 public static class MonsterAIWardPatch
 {
+    /// <summary>Each slowed creature's own speed, taken before its first slowdown.</summary>
+    private static readonly ConditionalWeakTable<Character, StrongBox<float>> s_baseSpeeds = new();
+
     [HarmonyPatch("UpdateAI")]
     [HarmonyPrefix]
     public static void UpdateAI_Prefix(MonsterAI __instance)
@@ -259,10 +263,18 @@ public static class MonsterAIWardPatch
             if (!character.IsTamed())
             {
                 float penalty = Mathf.Clamp01((ModConfig.TyrTier5EnemySlowPercent?.Value ?? 35f) / 100f);
-                // Speed is recomputed from m_walkSpeed on every AI update. With 35%, a walk speed
-                // of 2 gives 1.3.
-                character.m_speed = character.m_walkSpeed * (1.0f - penalty);
+                // Speed is recomputed from the creature's own speed on every AI update. With 35%,
+                // a speed of 4 gives 2.6.
+                character.m_speed = s_baseSpeeds.GetValue(character, c => new StrongBox<float>(c.m_speed)).Value * (1.0f - penalty);
+                return;
             }
+        }
+
+        // Outside the ward, or once tamed, the creature gets its own speed back.
+        if (s_baseSpeeds.TryGetValue(character, out StrongBox<float>? baseSpeed))
+        {
+            character.m_speed = baseSpeed.Value;
+            s_baseSpeeds.Remove(character);
         }
     }
 }

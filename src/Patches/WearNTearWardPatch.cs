@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 using VikingWards.Conduits;
@@ -141,6 +142,8 @@ namespace VikingWards.Patches
     [HarmonyPatch(typeof(MonsterAI))]
     public static class MonsterAIWardPatch
     {
+        private static readonly ConditionalWeakTable<Character, StrongBox<float>> s_baseSpeeds = new();
+
         [HarmonyPatch("UpdateAI")]
         [HarmonyPrefix]
         public static void UpdateAI_Prefix(MonsterAI __instance)
@@ -150,11 +153,16 @@ namespace VikingWards.Patches
             Character character = __instance.GetComponent<Character>();
             if (character == null) return;
 
-            // Tamed creatures keep normal speed; wild ones are set to 65% of walk speed every AI
-            // tick, e.g. walk 2 gives speed 1.3.
+            // Tamed creatures keep normal speed; wild ones are set to 65% of their own speed every
+            // AI tick, e.g. 4 gives 2.6, and get it back outside the ward.
             if (WardConduitManager.IsPositionInsideActiveWard(__instance.transform.position, DeityType.Tyr, 5) && !character.IsTamed())
             {
-                character.m_speed = character.m_walkSpeed * 0.65f;
+                character.m_speed = s_baseSpeeds.GetValue(character, c => new StrongBox<float>(c.m_speed)).Value * 0.65f;
+            }
+            else if (s_baseSpeeds.TryGetValue(character, out StrongBox<float> baseSpeed))
+            {
+                character.m_speed = baseSpeed.Value;
+                s_baseSpeeds.Remove(character);
             }
         }
     }

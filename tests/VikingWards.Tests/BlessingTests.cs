@@ -154,8 +154,14 @@ public sealed class BlessingTests : WorldTest
         troll.m_targetCreature = tame.m_targetCreature = defender;
         troll.UpdateAI(0.1f);
         tame.UpdateAI(0.1f);
-        Assert.Equal(1.3f, troll.GetComponent<Character>().m_speed, 4);
-        Assert.Equal(2f, tame.GetComponent<Character>().m_speed);
+        Assert.Equal(2.6f, troll.GetComponent<Character>().m_speed, 4);
+        Assert.Equal(4f, tame.GetComponent<Character>().m_speed);
+
+        troll.UpdateAI(0.1f);
+        Assert.Equal(2.6f, troll.GetComponent<Character>().m_speed, 4);
+        troll.transform.position = new Vector3(200f, 0f, 0f);
+        troll.UpdateAI(0.1f);
+        Assert.Equal(4f, troll.GetComponent<Character>().m_speed);
     }
 
     [Fact]
