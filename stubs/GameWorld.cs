@@ -261,10 +261,10 @@ public class Tameable : MonoBehaviour
 
     private ZDO Zdo => GetComponent<ZNetView>().GetZDO();
 
-    /// <summary>Takes 3 s off the remaining taming time while the creature is hungry.</summary>
+    /// <summary>Takes 3 s off the remaining taming time while the creature is fed.</summary>
     public void TamingUpdate()
     {
-        if (IsHungry()) DecreaseRemainingTime(3f);
+        if (!IsHungry()) DecreaseRemainingTime(3f);
     }
 
     public bool IsHungry()

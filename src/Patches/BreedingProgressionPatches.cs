@@ -88,7 +88,8 @@ public static class TameableWardPatch
             return;
         }
 
-        if (__instance.IsHungry())
+        // Vanilla makes taming progress only while the animal is fed.
+        if (!__instance.IsHungry())
         {
             float healBonus = (ModConfig.FreyaTier3TamingSpeedBonusPercent?.Value ?? 80f) / 100f;
             // At 80%, 2.4 s is removed on top of the vanilla 3 s, for 5.4 s per update, which is

@@ -179,11 +179,15 @@ public sealed class BlessingTests : WorldTest
 
         var wolf = Make<Tameable>(3f, typeof(ZNetView));
         var remoteWolf = Make<Tameable>(3f, typeof(ZNetView));
+        var hungryWolf = Make<Tameable>(3f, typeof(ZNetView));
         remoteWolf.GetComponent<ZNetView>().GetZDO().SetOwner(99L);
+        foreach (var fed in new[] { wolf, remoteWolf }) fed.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tameLastFeeding, ZNet.instance.m_time.Ticks);
         wolf.TamingUpdate();
         remoteWolf.TamingUpdate();
+        hungryWolf.TamingUpdate();
         Assert.Equal(1800f - 5.4f, wolf.GetRemainingTime(), 3);
         Assert.Equal(1797f, remoteWolf.GetRemainingTime());
+        Assert.Equal(1800f, hungryWolf.GetRemainingTime());
 
         Assert.Equal(4, SE_Rested.CalculateComfortLevel(breeder));
     }
