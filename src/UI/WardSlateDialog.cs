@@ -534,8 +534,9 @@ namespace VikingWards.UI {
             var godRites = WardRiteRegistry.GetForDeity(_selectedDeity);
 
             for (int i = 0; i < _slotButtons.Count; i++) {
-                // Slots beyond the deity's rite count are skipped and keep whatever text and
-                // colour they had before, from the build or from a previous deity.
+                // Slots beyond the deity's rite count are hidden, so no text or colour from a
+                // previous deity shows.
+                _slotButtons[i].gameObject.SetActive(i < godRites.Count);
                 if (i >= godRites.Count) continue;
                 var r = godRites[i];
                 bool unlocked = WardConduitManager.IsRiteUnlocked(_targetWard, r.Id);
