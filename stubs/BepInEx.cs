@@ -151,7 +151,7 @@ namespace BepInEx.Configuration
                 var clamped = Clamp(value);
                 if (Equals(clamped, _value)) return;
                 _value = clamped;
-                _file?.Save();
+                _file.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
