@@ -28,10 +28,10 @@ public static class PrivateAreaAccessPatch
                             continue;
                         }
 
-                        float ardRadius = WardConduitManager.CalculateRadius(area);
+                        float areaRadius = WardConduitManager.CalculateRadius(area);
                         // The caller's radius is added to the ward's. For example, a 30 m ward
                         // with a 5 m check blocks a point 34 m away.
-                        if (Vector3.Distance(point, area.transform.position) <= ardRadius + radius)
+                        if (Vector3.Distance(point, area.transform.position) <= areaRadius + radius)
                         {
                             if (!WardConduitManager.IsPlayerPermitted(area, Player.m_localPlayer.GetPlayerID()))
                             {
