@@ -50,10 +50,10 @@ public static class ProcreationWardPatch
                     if (pregnantTime > 0)
                     {
                         System.TimeSpan timeSpan = ZNet.instance.GetTime() - new System.DateTime(pregnantTime);
-                        float healBonus = (ModConfig.FreyaTier1ProcreationSpeedBonusPercent?.Value ?? 60f) / 100f;
+                        float speedBonus = (ModConfig.FreyaTier1ProcreationSpeedBonusPercent?.Value ?? 60f) / 100f;
                         // At 60%, a 60 s duration becomes 37.5 s. The pregnancy completes only
                         // once elapsed time is strictly greater.
-                        float reducedDuration = __instance.m_pregnancyDuration / (1.0f + healBonus);
+                        float reducedDuration = __instance.m_pregnancyDuration / (1.0f + speedBonus);
 
                         if (timeSpan.TotalSeconds > reducedDuration)
                         {
@@ -91,10 +91,10 @@ public static class TameableWardPatch
         // Vanilla makes taming progress only while the animal is fed.
         if (!__instance.IsHungry())
         {
-            float healBonus = (ModConfig.FreyaTier3TamingSpeedBonusPercent?.Value ?? 80f) / 100f;
+            float speedBonus = (ModConfig.FreyaTier3TamingSpeedBonusPercent?.Value ?? 80f) / 100f;
             // At 80%, 2.4 s is removed on top of the vanilla 3 s, for 5.4 s per update, which is
             // 1.8 times as fast.
-            float extraBonus = 3f * healBonus; // Vanilla subtracts 3s per update
+            float extraBonus = 3f * speedBonus; // Vanilla subtracts 3s per update
             if (extraBonus > 0f)
             {
                 s_decreaseRemainingTime(__instance, extraBonus);
