@@ -137,9 +137,8 @@ public static class PlayerPlacementPatch
 
             if (actualDist < totalMinDistance)
             {
-                Character character = __instance;
                 // The minimum distance is shown rounded by F0, so 49.6 m reads as "50m".
-                character.Message(MessageHud.MessageType.Center, $"<color=red>Cannot place ward: Must be at least {totalMinDistance:F0}m from other active wards!</color>");
+                __instance.Message(MessageHud.MessageType.Center, $"<color=red>Cannot place ward: Must be at least {totalMinDistance:F0}m from other active wards!</color>");
                 __result = false;
                 return false;
             }
