@@ -202,16 +202,16 @@ namespace VikingWards.UI {
                 int localIndex = i;
                 var slotObj = new GameObject($"Slot_{i + 1}", typeof(RectTransform), typeof(Image), typeof(Button));
                 slotObj.transform.SetParent(_dialogPanel.transform, false);
-                var lRt = slotObj.GetComponent<RectTransform>();
-                lRt.anchoredPosition = new Vector2(slotX[i], 78f);
-                lRt.sizeDelta = new Vector2(100f, 64f);
+                var slotRt = slotObj.GetComponent<RectTransform>();
+                slotRt.anchoredPosition = new Vector2(slotX[i], 78f);
+                slotRt.sizeDelta = new Vector2(100f, 64f);
 
                 var btn = slotObj.GetComponent<Button>();
                 GUIManager.Instance.ApplyButtonStyle(btn, 13);
 
                 var txtObj = new GameObject("RuneText", typeof(RectTransform), typeof(Text));
                 txtObj.transform.SetParent(slotObj.transform, false);
-                txtObj.GetComponent<RectTransform>().sizeDelta = lRt.sizeDelta;
+                txtObj.GetComponent<RectTransform>().sizeDelta = slotRt.sizeDelta;
                 var ruText = txtObj.GetComponent<Text>();
                 ruText.font = averiaSerifBold;
                 ruText.fontSize = 15;
